@@ -120,7 +120,7 @@ namespace DNSChanger
             this.rilevainterfaccerete.TabIndex = 1;
             this.rilevainterfaccerete.Text = "Rileva Interfacce di Rete";
             this.rilevainterfaccerete.UseVisualStyleBackColor = true;
-            this.rilevainterfaccerete.Click += new System.EventHandler(this.button1_Click);
+            this.rilevainterfaccerete.Click += new System.EventHandler(this.rilevainterfaccerete_Click);
             // 
             // risultatolabel
             // 
@@ -251,7 +251,7 @@ namespace DNSChanger
             this.Cisco.TabIndex = 14;
             this.Cisco.Text = "Cisco Umbrella";
             this.Cisco.UseVisualStyleBackColor = true;
-            this.Cisco.Click += new System.EventHandler(this.button2_Click);
+            this.Cisco.Click += new System.EventHandler(this.Cisco_Click);
             // 
             // Quad9
             // 
@@ -322,7 +322,7 @@ namespace DNSChanger
             this.PerformanceQuad9.TabIndex = 21;
             this.PerformanceQuad9.Text = "Test Performance Quad9";
             this.PerformanceQuad9.UseVisualStyleBackColor = true;
-            this.PerformanceQuad9.Click += new System.EventHandler(this.PerformanceOpendns_Click);
+            this.PerformanceQuad9.Click += new System.EventHandler(this.PerformanceQuad9_Click);
             // 
             // Comodo
             // 
@@ -332,7 +332,7 @@ namespace DNSChanger
             this.Comodo.TabIndex = 22;
             this.Comodo.Text = "Comodo";
             this.Comodo.UseVisualStyleBackColor = true;
-            this.Comodo.Click += new System.EventHandler(this.button2_Click_1);
+            this.Comodo.Click += new System.EventHandler(this.Comodo_Click);
             // 
             // ComodoHelp
             // 
@@ -352,7 +352,7 @@ namespace DNSChanger
             this.PerformanceComodo.TabIndex = 24;
             this.PerformanceComodo.Text = "Test Performance Comodo";
             this.PerformanceComodo.UseVisualStyleBackColor = true;
-            this.PerformanceComodo.Click += new System.EventHandler(this.button4_Click);
+            this.PerformanceComodo.Click += new System.EventHandler(this.PerformanceComodo_Click);
             // 
             // AdGuard
             // 
@@ -560,7 +560,7 @@ namespace DNSChanger
         }
 
         #endregion
-        private void button1_Click(object sender, System.EventArgs e)
+        private void rilevainterfaccerete_Click(object sender, System.EventArgs e)
         {
             //avvia rilevazione interfacce    
             comboBox1.Items.Clear();

@@ -42,11 +42,11 @@ namespace DNSChanger
 
         private void Google_Click(object sender, EventArgs e) { impostadns(indirizziprovider("Google")); }
 
-        private void button2_Click(object sender, EventArgs e) { impostadns(indirizziprovider("Cisco")); }
+        private void Cisco_Click(object sender, EventArgs e) { impostadns(indirizziprovider("Cisco")); }
 
         private void Quad9_Click(object sender, EventArgs e) { impostadns(indirizziprovider("Quad9")); }
 
-        private void button2_Click_1(object sender, EventArgs e) { impostadns(indirizziprovider("Comodo")); }
+        private void Comodo_Click(object sender, EventArgs e) { impostadns(indirizziprovider("Comodo")); }
 
         private void AdGuard_Click(object sender, EventArgs e) { impostadns(indirizziprovider("AdGuard")); }
 
@@ -65,9 +65,9 @@ namespace DNSChanger
 
         private void PerformanceCisco_Click(object sender, EventArgs e) { testperformance("Cisco", indirizziprovider("Cisco")[0]); }
 
-        private void PerformanceOpendns_Click(object sender, EventArgs e) { testperformance("Quad9", indirizziprovider("Quad9")[0]); }
+        private void PerformanceQuad9_Click(object sender, EventArgs e) { testperformance("Quad9", indirizziprovider("Quad9")[0]); }
 
-        private void button4_Click(object sender, EventArgs e) { testperformance("Comodo", indirizziprovider("Comodo")[0]); }
+        private void PerformanceComodo_Click(object sender, EventArgs e) { testperformance("Comodo", indirizziprovider("Comodo")[0]); }
 
         private void PerformanceAdGuard_Click(object sender, EventArgs e) { testperformance("AdGuard", indirizziprovider("AdGuard")[0]); }
 
