@@ -7,12 +7,7 @@ namespace DNSChanger
             if (componentedadisattivare != null)
             {
                 componentedadisattivare.Dispose();
-
-                return;
-
             }
-
-
         }
         private System.ComponentModel.IContainer components = null;
 
@@ -24,11 +19,7 @@ namespace DNSChanger
             if (components != null)
             {
                 components.Dispose();
-
-                return;
-
             }
-
         }
 
         protected override void Dispose(bool disposing)
